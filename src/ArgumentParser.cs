@@ -13,8 +13,9 @@ namespace WebLibraryMaker
 			foreach (string inputValue in arguments)
 			{
 				var arg = inputValue.Trim();
-				// A switch names the key for the next plain argument; only d is a flag on its own.
-				if (arg.StartsWith("/"))
+				// A switch names the key for the next argument, which is its value even when it starts with
+				// a slash; only d is a flag on its own.
+				if (key == "" && arg.StartsWith("/"))
 				{
 					string thisKey = arg.TrimStart('/');
 					switch (thisKey)

@@ -45,7 +45,7 @@ namespace WebLibraryMaker
 				{
 					// Falls back to a file named after the reference, resolved against the current
 					// directory set after precompilation.
-					refenceAssembly = Assembly.LoadFrom(reference.Name + ".DLL");
+					refenceAssembly = Assembly.LoadFrom(reference.Name + ".dll");
 				}
 				// System.dll is already added explicitly, so it is skipped here to avoid a
 				// duplicate reference.

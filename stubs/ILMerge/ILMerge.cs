@@ -1,0 +1,101 @@
+// Stand-in for ILMerge, which is not served here: the members that src/Merge.cs calls, with the
+// merging handed on to ILRepack.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Mono.Cecil;
+using ILRepacking;
+
+namespace ILMerging
+{
+	public class ILMerge
+	{
+		private string[] inputAssemblies = new string[0];
+		private bool allowAllDuplicates;
+		private readonly HashSet<string> allowedDuplicates = new HashSet<string>();
+
+		public string OutputFile
+		{ get; set; }
+		public string AttributeFile
+		{ get; set; }
+		public string KeyFile
+		{ get; set; }
+		public bool DelaySign
+		{ get; set; }
+
+		/// <summary>
+		/// Null allows every type name to be duplicated.
+		/// </summary>
+		public void AllowDuplicateType(string typeName)
+		{
+			if (typeName == null)
+				allowAllDuplicates = true;
+			else
+				allowedDuplicates.Add(typeName);
+		}
+
+		public void SetInputAssemblies(string[] assemblies)
+		{
+			inputAssemblies = assemblies;
+		}
+
+		public void Merge()
+		{
+			RepackOptions options = new RepackOptions();
+			options.OutputFile = OutputFile;
+			options.AttributeFile = AttributeFile;
+			options.KeyFile = KeyFile;
+			options.DelaySign = DelaySign;
+			// References of the inputs resolve from the folders the inputs came from.
+			options.SearchDirectories = inputAssemblies.Select(path => Path.GetDirectoryName(Path.GetFullPath(path))).Distinct().ToArray();
+			options.InputAssemblies = RenameDuplicates();
+			new ILRepack(options).Repack();
+		}
+
+		/// <summary>
+		/// An allowed duplicate keeps its name in the earliest input and is renamed in the later ones,
+		/// together with the references to it. ILRepack would merge such types into one, so the renamed
+		/// copies are written to a new folder; the inputs themselves may be loaded by the caller.
+		/// </summary>
+		private string[] RenameDuplicates()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "ILMerge." + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			List<ModuleDefinition> modules = inputAssemblies.Select(path => ModuleDefinition.ReadModule(path)).ToList();
+			HashSet<string> seen = new HashSet<string>();
+			// Full name before renaming, keyed by the assembly that declares it.
+			Dictionary<string, Dictionary<string, string>> renamed = new Dictionary<string, Dictionary<string, string>>();
+			foreach (ModuleDefinition module in modules)
+			{
+				Dictionary<string, string> names = new Dictionary<string, string>();
+				foreach (TypeDefinition type in module.Types.Where(type => type.IsPublic))
+				{
+					if (!seen.Add(type.FullName) && (allowAllDuplicates || allowedDuplicates.Contains(type.FullName)))
+					{
+						string fullName = type.FullName;
+						type.Name += "_" + module.Assembly.Name.Name.Replace('.', '_');
+						names[fullName] = type.Name;
+					}
+				}
+				renamed[module.Assembly.Name.Name] = names;
+			}
+			string[] copies = new string[modules.Count];
+			for (int i = 0; i < modules.Count; i++)
+			{
+				foreach (TypeReference reference in modules[i].GetTypeReferences())
+				{
+					AssemblyNameReference scope = reference.Scope as AssemblyNameReference;
+					Dictionary<string, string> names;
+					string name;
+					if (scope != null && renamed.TryGetValue(scope.Name, out names) && names.TryGetValue(reference.FullName, out name))
+						reference.Name = name;
+				}
+				copies[i] = Path.Combine(folder, Path.GetFileName(inputAssemblies[i]));
+				modules[i].Write(copies[i]);
+				modules[i].Dispose();
+			}
+			return copies;
+		}
+	}
+}

@@ -1,0 +1,4 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="About.aspx.cs" Inherits="Site.About" %>
+<html>
+<body>About</body>
+</html>

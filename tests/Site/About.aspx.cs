@@ -1,0 +1,6 @@
+namespace Site
+{
+	public partial class About : System.Web.UI.Page
+	{
+	}
+}
