@@ -50,8 +50,10 @@ namespace ILMerging
 			options.DelaySign = DelaySign;
 			// References of the inputs resolve from the folders the inputs came from.
 			options.SearchDirectories = inputAssemblies.Select(path => Path.GetDirectoryName(Path.GetFullPath(path))).Distinct().ToArray();
-			options.InputAssemblies = RenameDuplicates();
+			string folder = Path.Combine(Path.GetTempPath(), "ILMerge." + Guid.NewGuid().ToString("N"));
+			options.InputAssemblies = RenameDuplicates(folder);
 			new ILRepack(options).Repack();
+			Directory.Delete(folder, true);
 		}
 
 		/// <summary>
@@ -59,9 +61,8 @@ namespace ILMerging
 		/// together with the references to it. ILRepack would merge such types into one, so the renamed
 		/// copies are written to a new folder; the inputs themselves may be loaded by the caller.
 		/// </summary>
-		private string[] RenameDuplicates()
+		private string[] RenameDuplicates(string folder)
 		{
-			string folder = Path.Combine(Path.GetTempPath(), "ILMerge." + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(folder);
 			List<ModuleDefinition> modules = inputAssemblies.Select(path => ModuleDefinition.ReadModule(path)).ToList();
 			HashSet<string> seen = new HashSet<string>();
