@@ -94,20 +94,21 @@ namespace ILMerging
 						reference.Name = name;
 				}
 				copies[i] = Path.Combine(folder, Path.GetFileName(inputAssemblies[i]));
-				modules[i].Write(copies[i]);
+				MemoryStream stream = new MemoryStream();
+				modules[i].Write(stream);
 				modules[i].Dispose();
+				byte[] image = stream.ToArray();
 				// ILMerge carries no Win32 resources over from the later inputs, which ILRepack would take
 				// from their .rsrc sections: in the copies that section is renamed.
 				if (i > 0)
 				{
-					byte[] image = File.ReadAllBytes(copies[i]);
 					int header = BitConverter.ToInt32(image, 0x3C) + 4;
 					int sections = header + 20 + BitConverter.ToUInt16(image, header + 16);
 					for (int section = sections; section < sections + 40 * BitConverter.ToUInt16(image, header + 2); section += 40)
 						if (Encoding.ASCII.GetString(image, section, 6) == ".rsrc\0")
 							image[section + 1] = (byte)'x';
-					File.WriteAllBytes(copies[i], image);
 				}
+				File.WriteAllBytes(copies[i], image);
 			}
 			return copies;
 		}

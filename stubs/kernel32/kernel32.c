@@ -319,7 +319,7 @@ static int rewrite(Update *update)
 	build(&layout, update->entries, update->count, 0);
 
 	uint32_t oldEnd = address + align(u32(rsrc + 8), u32(header + 32));
-	uint32_t moved = address + align(size, u32(header + 32)) > oldEnd ? address + align(size, u32(header + 32)) - oldEnd : 0;
+	uint32_t newEnd = address + align(size, u32(header + 32)), moved = newEnd > oldEnd ? newEnd - oldEnd : 0;
 	for (s = sections(image); s < sections(image) + 40 * u16(coff(image) + 2); s += 40)
 		if (u32(s + 12) > address)
 		{

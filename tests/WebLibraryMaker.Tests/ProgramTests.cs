@@ -46,7 +46,7 @@ namespace WebLibraryMaker.Tests
 			return site;
 		}
 
-		static int Run(string site, string options)
+		static int Run(string site, string options = "/debug false /ds false")
 		{
 			return Exec("mono", Root + "/src/bin/Debug/net48/WebLibraryMaker.exe /net " + Root + "/stubs/aspnet_compiler/bin/Debug/net48 /prj " + site + " /name Site /obj obj /out bin " + options);
 		}
@@ -65,7 +65,7 @@ namespace WebLibraryMaker.Tests
 			Resources.InsertResources(dll, resource);
 			byte[] original = File.ReadAllBytes(dll);
 
-			Assert.Equal(0, Run(site, "/debug false /ds false"));
+			Assert.Equal(0, Run(site));
 			Assembly merged = Assembly.LoadFrom(dll);
 			foreach (string page in new[] { "Default", "About" })
 			{
@@ -86,11 +86,11 @@ namespace WebLibraryMaker.Tests
 		public void RerunStartsFromTheBackup()
 		{
 			string site = Site(), dll = Path.Combine(site, "bin", "Site.dll");
-			Assert.Equal(0, Run(site, "/debug false /ds false"));
+			Assert.Equal(0, Run(site));
 			string[] types = Types(dll);
 			byte[] backup = File.ReadAllBytes(dll + ".bak");
 
-			Assert.Equal(0, Run(site, "/debug false /ds false"));
+			Assert.Equal(0, Run(site));
 			Assert.Equal(types, Types(dll));
 			Assert.Equal(backup, File.ReadAllBytes(dll + ".bak"));
 		}
@@ -111,13 +111,13 @@ namespace WebLibraryMaker.Tests
 			string site = Site(), dll = Path.Combine(site, "bin", "Site.dll");
 			byte[] original = File.ReadAllBytes(dll);
 			File.WriteAllText(Path.Combine(site, "Broken.aspx"), "<%@ Page Inherits=\"Site.Missing\" %>");
-			Assert.NotEqual(0, Run(site, "/debug false /ds false"));
+			Assert.NotEqual(0, Run(site));
 			Assert.Equal(original, File.ReadAllBytes(dll));
 			Assert.False(File.Exists(dll + ".hash"));
 
 			foreach (string page in Directory.GetFiles(site, "*.aspx"))
 				File.Delete(page);
-			Assert.Equal(0, Run(site, "/debug false /ds false"));
+			Assert.Equal(0, Run(site));
 			Assert.Equal(original, File.ReadAllBytes(dll));
 		}
 	}
