@@ -21,10 +21,11 @@ namespace WebLibraryMaker
 			process.StartInfo.UseShellExecute = false;
 			process.Start();
 
-			// Stdout is read fully before stderr; a child filling the stderr pipe first can stall
+			// Stderr is read alongside stdout, so that a child filling either pipe cannot stall
 			// both processes.
+			System.Threading.Tasks.Task<string> error = process.StandardError.ReadToEndAsync();
 			Console.Write(process.StandardOutput.ReadToEnd());
-			Console.Error.Write(process.StandardError.ReadToEnd());
+			Console.Error.Write(error.Result);
 
 			process.WaitForExit();
 			if (process.ExitCode != 0)

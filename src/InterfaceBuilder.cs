@@ -63,14 +63,17 @@ namespace WebLibraryMaker
 					// For each page class in the ASP namespace whose base is not a framework type,
 					// a class named like the base is emitted deriving from the page. For example,
 					// ASP.default_aspx with base Site.Default yields Site.Default : default_aspx.
+					// A base outside any namespace gets its class outside any namespace too.
 					if (currentType.Namespace == "ASP" && 
-					    !currentType.BaseType.Namespace.StartsWith("System."))
+					    !(currentType.BaseType.Namespace ?? "").StartsWith("System."))
 					{
-						sb.AppendLine("namespace " + currentType.BaseType.Namespace + " {");
+						if (currentType.BaseType.Namespace != null)
+							sb.AppendLine("namespace " + currentType.BaseType.Namespace + " {");
 						sb.AppendLine("public class " + currentType.BaseType.Name);
 						sb.AppendLine(": " + currentType.Name);
 						sb.AppendLine("{}");
-						sb.AppendLine("}");
+						if (currentType.BaseType.Namespace != null)
+							sb.AppendLine("}");
 					}
 				}
 			}

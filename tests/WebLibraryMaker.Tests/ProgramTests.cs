@@ -27,7 +27,8 @@ namespace WebLibraryMaker.Tests
 			start.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Root, "stubs", "kernel32", "libkernel32.so");
 			using (Process process = Process.Start(start))
 			{
-				process.WaitForExit();
+				// A stalled run fails rather than hangs.
+				Assert.True(process.WaitForExit(120000));
 				return process.ExitCode;
 			}
 		}
@@ -74,6 +75,7 @@ namespace WebLibraryMaker.Tests
 				Assert.Equal("Site", compiled.BaseType.Namespace);
 				Assert.Equal("System.Web.UI.Page", compiled.BaseType.BaseType.FullName);
 			}
+			Assert.Equal("ASP.contact_aspx", merged.GetType("Contact").BaseType.FullName);
 			object instance = Activator.CreateInstance(merged.GetType("Site.Default"));
 			Assert.Equal("Hello from Default", instance.GetType().GetMethod("Greeting").Invoke(instance, null));
 			Assert.Equal(resource, Resources.LoadResources(new[] { dll }));
@@ -110,7 +112,9 @@ namespace WebLibraryMaker.Tests
 		{
 			string site = Site(), dll = Path.Combine(site, "bin", "Site.dll");
 			byte[] original = File.ReadAllBytes(dll);
-			File.WriteAllText(Path.Combine(site, "Broken.aspx"), "<%@ Page Inherits=\"Site.Missing\" %>");
+			// Enough errors to fill the pipe of the precompiler's error stream.
+			for (int i = 0; i < 600; i++)
+				File.WriteAllText(Path.Combine(site, "Broken" + i + ".aspx"), "<%@ Page Inherits=\"Site.Missing\" %>");
 			Assert.NotEqual(0, Run(site));
 			Assert.Equal(original, File.ReadAllBytes(dll));
 			Assert.False(File.Exists(dll + ".hash"));
