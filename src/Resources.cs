@@ -79,9 +79,9 @@ namespace WebLibraryMaker
 			// Add my resource to the file.
 			if (handle != IntPtr.Zero)
 			{
-				// The resource is written with the type and id swapped relative to how they are
-				// read in LoadResources.
-				bool bRes = UpdateResource(handle, RESOURCE_TYPE, RESOURCE_ID, Convert.ToUInt16(WINXP_UI_LANGUAGE), content, Convert.ToUInt32(content.Length));
+				// UpdateResource takes the type before the id, the reverse of FindResource's order, so
+				// this writes the same pair that LoadResources reads.
+				bool bRes = UpdateResource(handle, RESOURCE_TYPE, RESOURCE_ID, WINXP_UI_LANGUAGE, content, Convert.ToUInt32(content.Length));
 				// Finish writing.
 				EndUpdateResource(handle, !bRes);
 			}
